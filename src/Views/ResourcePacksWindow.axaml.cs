@@ -48,10 +48,10 @@ public partial class ResourcePacksWindow : Window
             // Offset and total change only once a page arrives, so the pager matches what is
             // shown.
             _offset = offset; _total = page.Total;
-            Results.ItemsSource = page.Items;
+            Results.ItemsSource = page.Packs;
             ResultsScroll.Offset = new Avalonia.Vector(0, 0);
             // With offset 16, 16 items and a total of 40, this shows "Показано 17–32 из 40".
-            Status.Text = page.Items.Length == 0 ? "Для этой версии Minecraft ничего не найдено." : $"Показано {offset + 1}–{offset + page.Items.Length} из {page.Total}";
+            Status.Text = page.Packs.Length == 0 ? "Для этой версии Minecraft ничего не найдено." : $"Показано {offset + 1}–{offset + page.Packs.Length} из {page.Total}";
         }
         catch (OperationCanceledException) when (_lifetime.IsCancellationRequested) { }
         catch (Exception) { Results.ItemsSource = null; _offset = _total = 0; Status.Text = "Не удалось загрузить каталог Modrinth. Попробуйте ещё раз."; }

@@ -37,11 +37,22 @@ public partial class ServerPickerWindow : Window
             // the centre on release.
             card.Choose = () => { if (_current == captured) Close(_profiles[captured]); };
             _cards.Add(card); Stage.Children.Add(card);
+            ShowLiveStatus(card, _profiles[index]);
         }
         EmptyState.IsVisible = _profiles.Count == 0;
         Stage.SizeChanged += (_, _) => LayoutCards();
         Opened += (_, _) => { LayoutCards(); UpdatePager(); SetAnimations(true); NextButton.Focus(); };
         KeyDown += PickerKeyDown;
+    }
+
+    /// <summary>
+    /// Each card asks its own game server, so a slow server only delays its own line.
+    /// </summary>
+    private static async void ShowLiveStatus(Components.ServerPickerCard card, ProfileReadDto profile)
+    {
+        if (Splat.Locator.Current.GetService(typeof(Gml.Client.Interfaces.IGmlClientManager)) is not Gml.Client.Interfaces.IGmlClientManager manager) return;
+        var status = await manager.GetServerStatus(profile.Address);
+        card.SetLiveStatus(status.IsOnline ? "Онлайн" : "Недоступен", $"{status.Online}/{status.Max}", status.IsOnline ? $"{status.PingMs} мс" : "—");
     }
 
     /// <summary>

@@ -29,5 +29,4 @@ public sealed partial class GmlClientManager : IGmlClientManager
     public Task<IReadOnlyList<LauncherNewsInfo>> GetNews() => throw new NotImplementedException();
     public Task<int> DownloadMissingFiles(string accessToken, ProfileReadDto profile, CancellationToken token = default) => throw new NotImplementedException();
     public Task<Process> StartGame(ILauncherUser user, ProfileReadDto profile) => throw new NotImplementedException();
-    public Task<ServerStatusInfo> GetServerStatus(string address, CancellationToken token = default) => throw new NotImplementedException();
 }

@@ -7,7 +7,6 @@ using Gml.Client.Interfaces;
 using Gml.Client.Models;
 using Gml.Launcher.Core.Services;
 using Gml.Launcher.ViewModels.Base;
-using L1.Avalonia.Gif;
 using Sentry;
 using System.Reflection;
 using System.Text;

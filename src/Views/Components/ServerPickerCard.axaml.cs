@@ -10,15 +10,8 @@ using System.Diagnostics.CodeAnalysis;
 
 namespace Gml.Launcher.Views.Components;
 
-public class ServerPickerCard : UserControl
+public partial class ServerPickerCard : UserControl
 {
-    internal Border CardFrame;
-    internal TextBlock CardNumber;
-    internal StackPanel LiveStatus;
-    internal TextBlock LiveStatusText;
-    internal TextBlock LiveStatusValues;
-    internal Button ChooseButton;
-
     public Action Choose { get; set; }
 
     public ServerPickerCard()
@@ -45,21 +38,5 @@ public class ServerPickerCard : UserControl
         LiveStatus.IsVisible = !string.IsNullOrWhiteSpace(status);
         LiveStatusText.Text = status;
         LiveStatusValues.Text = $"{players} · {ping}";
-    }
-
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.3.0")]
-    [ExcludeFromCodeCoverage]
-    public void InitializeComponent([global::System.Diagnostics.CodeAnalysis.UnconditionalSuppressMessage("Trimming", "IL2006:RequiresUnreferencedCode", Justification = "Requires redesign")]bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
-        CardFrame = this.FindNameScope()?.Find<Avalonia.Controls.Border>("CardFrame");
-        CardNumber = this.FindNameScope()?.Find<Avalonia.Controls.TextBlock>("CardNumber");
-        LiveStatus = this.FindNameScope()?.Find<Avalonia.Controls.StackPanel>("LiveStatus");
-        LiveStatusText = this.FindNameScope()?.Find<Avalonia.Controls.TextBlock>("LiveStatusText");
-        LiveStatusValues = this.FindNameScope()?.Find<Avalonia.Controls.TextBlock>("LiveStatusValues");
-        ChooseButton = this.FindNameScope()?.Find<Avalonia.Controls.Button>("ChooseButton");
     }
 }

@@ -7,7 +7,7 @@ using ReactiveUI;
 
 namespace Gml.Launcher.Views.Pages;
 
-public class LoginPageView : ReactiveUserControl<LoginPageViewModel>
+public partial class LoginPageView : ReactiveUserControl<LoginPageViewModel>
 {
     public LoginPageView()
     {

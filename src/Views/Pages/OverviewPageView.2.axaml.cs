@@ -29,13 +29,6 @@ public partial class OverviewPageView : ReactiveUserControl<OverviewPageViewMode
     private static readonly IBrush TitleText = new ImmutableSolidColorBrush(0xFFF4F7F5u);
     private static readonly IBrush AccentText = new ImmutableSolidColorBrush(0xFF4ADE9Cu);
 
-#pragma warning disable 8618
-    public OverviewPageView()
-    {
-        Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
-    }
-#pragma warning restore 8618
-
     private static Panel CreateNewsItemsPanel()
     {
         // With a single column every item gets its own row, and UniformGrid gives all rows the

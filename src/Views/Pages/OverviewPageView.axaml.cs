@@ -2,6 +2,7 @@
 using System;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
 using Avalonia.ReactiveUI;
@@ -17,6 +18,22 @@ public partial class OverviewPageView : ReactiveUserControl<ViewModels.Pages.Ove
     {
         this.WhenActivated(_ => { });
         AvaloniaXamlLoader.Load(this);
+        var news = this.FindControl<ItemsControl>("NewsList")!;
+        news.ItemsPanel = new FuncTemplate<Panel?>(CreateNewsItemsPanel);
+        news.ItemTemplate = new FuncDataTemplate<object>((_, _) => CreateNewsCard());
+    }
+
+    /// <summary>
+    /// The picker returns the chosen server, or nothing when it is closed.
+    /// </summary>
+    private async void ServerPickerClicked(object? sender, RoutedEventArgs args)
+    {
+        if (ViewModel is not { } model || TopLevel.GetTopLevel(this) is not Window owner)
+            return;
+
+        var picker = new ServerPickerWindow(model.ListViewModel.Profiles, model.ListViewModel.SelectedProfile?.Name);
+        if (await picker.ShowDialog<Gml.Dto.Profile.ProfileReadDto?>(owner) is { } profile)
+            model.ListViewModel.SelectedProfile = profile;
     }
 
     /// <summary>

@@ -5,7 +5,7 @@ using ReactiveUI;
 
 namespace Gml.Launcher.Views.Pages;
 
-public class ProfilePageView : ReactiveUserControl<ProfilePageViewModel>
+public partial class ProfilePageView : ReactiveUserControl<ProfilePageViewModel>
 {
     public ProfilePageView()
     {

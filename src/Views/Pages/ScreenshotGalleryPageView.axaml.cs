@@ -6,6 +6,8 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Shapes;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Input;
+using Path = Avalonia.Controls.Shapes.Path;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
@@ -194,17 +196,17 @@ public partial class ScreenshotGalleryPageView : ReactiveUserControl<ScreenshotG
         };
         // The two tab buttons bind "selected" to opposite values of IsMyScreenshotsMode, so
         // exactly one tab is highlighted at any time.
-        galleryTabButton.BindClass("selected", new Binding("!IsMyScreenshotsMode"), null);
+        galleryTabButton.BindClass("selected", new Binding("!IsPublishSection"), null);
 
         var myScreenshotsTabButton = new Button
         {
             Classes = { "EmeraldNav" },
             Content = LauncherUiText.LauncherMyScreenshots,
-            [!Button.CommandProperty] = new Binding("ShowMyScreenshotsCommand"),
+            [!Button.CommandProperty] = new Binding("ShowPublishCommand"),
             Padding = new Thickness(18, 0),
             Height = 36,
         };
-        myScreenshotsTabButton.BindClass("selected", new Binding("IsMyScreenshotsMode"), null);
+        myScreenshotsTabButton.BindClass("selected", new Binding("IsPublishSection"), null);
 
         // The tabs sit in row 2 of the root grid. Both action buttons share column 2 and bind
         // visibility to opposite values of IsMyScreenshotsMode. Gallery mode shows "add
@@ -232,11 +234,11 @@ public partial class ScreenshotGalleryPageView : ReactiveUserControl<ScreenshotG
                 new Button
                 {
                     [Grid.ColumnProperty] = 2,
-                    [!Visual.IsVisibleProperty] = new Binding("!IsMyScreenshotsMode"),
+                    [!Visual.IsVisibleProperty] = new Binding("!IsPublishSection"),
                     Classes = { "EmeraldPlay" },
                     Padding = new Thickness(16, 10),
                     CornerRadius = new CornerRadius(14),
-                    [!Button.CommandProperty] = new Binding("ShowMyScreenshotsCommand"),
+                    [!Button.CommandProperty] = new Binding("ShowPublishCommand"),
                     Content = new StackPanel
                     {
                         Orientation = Orientation.Horizontal,
@@ -261,7 +263,7 @@ public partial class ScreenshotGalleryPageView : ReactiveUserControl<ScreenshotG
                 new Button
                 {
                     [Grid.ColumnProperty] = 2,
-                    [!Visual.IsVisibleProperty] = new Binding("IsMyScreenshotsMode"),
+                    [!Visual.IsVisibleProperty] = new Binding("IsPublishSection"),
                     Classes = { "EmeraldIcon" },
                     Padding = new Thickness(14, 10),
                     [!Button.CommandProperty] = new Binding("OpenScreenshotsFolderCommand"),
@@ -291,7 +293,7 @@ public partial class ScreenshotGalleryPageView : ReactiveUserControl<ScreenshotG
         };
         AsyncUrlImageLoader.SetUseCache(selectedScreenshotImage, true);
         AsyncUrlImageLoader.SetDecodeWidth(selectedScreenshotImage, 1600);
-        selectedScreenshotImage[!AsyncUrlImageLoader.SourceProperty] = new Binding("SelectedScreenshot.ImageUrl");
+        selectedScreenshotImage[!AsyncUrlImageLoader.SourceProperty] = new Binding("SelectedCommunity.ImageUrl");
 
         // The gallery and local views both occupy root row 4 and show on opposite values of
         // IsMyScreenshotsMode, so only one is visible at a time. The main area stretches, followed
@@ -299,7 +301,7 @@ public partial class ScreenshotGalleryPageView : ReactiveUserControl<ScreenshotG
         var galleryView = new Grid
         {
             [Grid.RowProperty] = 4,
-            [!Visual.IsVisibleProperty] = new Binding("!IsMyScreenshotsMode"),
+            [!Visual.IsVisibleProperty] = new Binding("!IsPublishSection"),
             ColumnDefinitions = new ColumnDefinitions("*,20,310"),
             Children =
             {
@@ -326,7 +328,7 @@ public partial class ScreenshotGalleryPageView : ReactiveUserControl<ScreenshotG
                                         // This empty state and the preview grid below share one
                                         // cell and bind to opposite values of
                                         // HasSelectedScreenshot.
-                                        [!Visual.IsVisibleProperty] = new Binding("!HasSelectedScreenshot"),
+                                        [!Visual.IsVisibleProperty] = new Binding("!HasSelectedCommunity"),
                                         VerticalAlignment = VerticalAlignment.Center,
                                         HorizontalAlignment = HorizontalAlignment.Center,
                                         Spacing = 12,
@@ -354,14 +356,14 @@ public partial class ScreenshotGalleryPageView : ReactiveUserControl<ScreenshotG
                                                 Classes = { "EmeraldPlay" },
                                                 Content = LauncherUiText.LauncherChooseMyScreenshot,
                                                 HorizontalAlignment = HorizontalAlignment.Center,
-                                                [!Button.CommandProperty] = new Binding("ShowMyScreenshotsCommand"),
+                                                [!Button.CommandProperty] = new Binding("ShowPublishCommand"),
                                                 Padding = new Thickness(18, 12),
                                             },
                                         }
                                     },
                                     new Grid
                                     {
-                                        [!Visual.IsVisibleProperty] = new Binding("HasSelectedScreenshot"),
+                                        [!Visual.IsVisibleProperty] = new Binding("HasSelectedCommunity"),
                                         RowDefinitions = new RowDefinitions("*,Auto"),
                                         Children =
                                         {
@@ -393,7 +395,7 @@ public partial class ScreenshotGalleryPageView : ReactiveUserControl<ScreenshotG
                                                             // caption row is Auto height, so every extra line of
                                                             // text would shrink the preview image above it.
                                                             Classes = { "heading" },
-                                                            [!TextBlock.TextProperty] = new Binding("SelectedScreenshot.Title"),
+                                                            [!TextBlock.TextProperty] = new Binding("SelectedCommunity.Title"),
                                                             MaxLines = 2,
                                                             TextWrapping = TextWrapping.Wrap,
                                                             TextTrimming = TextTrimming.CharacterEllipsis,
@@ -408,13 +410,13 @@ public partial class ScreenshotGalleryPageView : ReactiveUserControl<ScreenshotG
                                                                     // The WrapPanel moves the date to a new line when
                                                                     // the strip is too narrow.
                                                                     Classes = { "caption" },
-                                                                    [!TextBlock.TextProperty] = new Binding("SelectedScreenshot.AuthorName"),
+                                                                    [!TextBlock.TextProperty] = new Binding("SelectedCommunity.AuthorName"),
                                                                     Margin = new Thickness(0, 0, 14, 0),
                                                                 },
                                                                 new TextBlock
                                                                 {
                                                                     Classes = { "caption" },
-                                                                    [!TextBlock.TextProperty] = new Binding("SelectedScreenshot.CreatedAt"),
+                                                                    [!TextBlock.TextProperty] = new Binding("SelectedCommunity.CreatedAt"),
                                                                 },
                                                             }
                                                         },
@@ -425,8 +427,8 @@ public partial class ScreenshotGalleryPageView : ReactiveUserControl<ScreenshotG
                                                             MaxLines = 2,
                                                             TextWrapping = TextWrapping.Wrap,
                                                             TextTrimming = TextTrimming.CharacterEllipsis,
-                                                            [!TextBlock.TextProperty] = new Binding("SelectedScreenshot.Description"),
-                                                            [!ToolTip.TipProperty] = new Binding("SelectedScreenshot.Description"),
+                                                            [!TextBlock.TextProperty] = new Binding("SelectedCommunity.Description"),
+                                                            [!ToolTip.TipProperty] = new Binding("SelectedCommunity.Description"),
                                                         },
                                                     }
                                                 },
@@ -447,7 +449,7 @@ public partial class ScreenshotGalleryPageView : ReactiveUserControl<ScreenshotG
                                     // The count is inserted into the format, so 12 published
                                     // screenshots read "Галерея игроков · 12".
                                     Classes = { "caption" },
-                                    [!TextBlock.TextProperty] = new Binding("PublishedScreenshots.Count")
+                                    [!TextBlock.TextProperty] = new Binding("CommunityScreenshots.Count")
                                     {
                                         StringFormat = "Галерея игроков · {0}",
                                     },
@@ -459,7 +461,7 @@ public partial class ScreenshotGalleryPageView : ReactiveUserControl<ScreenshotG
                                     VerticalScrollBarVisibility = ScrollBarVisibility.Disabled,
                                     Content = new ItemsControl
                                     {
-                                        [!ItemsControl.ItemsSourceProperty] = new Binding("PublishedScreenshots"),
+                                        [!ItemsControl.ItemsSourceProperty] = new Binding("CommunityScreenshots"),
                                         ItemsPanel = new FuncTemplate<Panel?>(CreateGalleryItemsPanel),
                                         ItemTemplate = new FuncDataTemplate<LauncherScreenshotInfo>(CreateGalleryScreenshotCard),
                                     },
@@ -483,7 +485,7 @@ public partial class ScreenshotGalleryPageView : ReactiveUserControl<ScreenshotG
                                 // opposite HasSelectedScreenshot values. In that grid, the header,
                                 // list and composer sit in rows 0, 2 and 4 with 16 px gaps, and
                                 // the list takes whatever height is left.
-                                [!Visual.IsVisibleProperty] = new Binding("!HasSelectedScreenshot"),
+                                [!Visual.IsVisibleProperty] = new Binding("!HasSelectedCommunity"),
                                 VerticalAlignment = VerticalAlignment.Center,
                                 Spacing = 10,
                                 Children =
@@ -503,7 +505,7 @@ public partial class ScreenshotGalleryPageView : ReactiveUserControl<ScreenshotG
                             },
                             new Grid
                             {
-                                [!Visual.IsVisibleProperty] = new Binding("HasSelectedScreenshot"),
+                                [!Visual.IsVisibleProperty] = new Binding("HasSelectedCommunity"),
                                 RowDefinitions = new RowDefinitions("Auto,16,*,16,Auto"),
                                 Children =
                                 {
@@ -583,7 +585,7 @@ public partial class ScreenshotGalleryPageView : ReactiveUserControl<ScreenshotG
                                                 TextWrapping = TextWrapping.Wrap,
                                                 MinHeight = 78,
                                                 MaxHeight = 112,
-                                                [!TextBox.TextProperty] = new Binding("CommentText"),
+                                                [!TextBox.TextProperty] = new Binding("CommentBody"),
                                             },
                                             new Button
                                             {
@@ -591,8 +593,8 @@ public partial class ScreenshotGalleryPageView : ReactiveUserControl<ScreenshotG
                                                 Content = LauncherUiText.LauncherSend,
                                                 HorizontalAlignment = HorizontalAlignment.Stretch,
                                                 Padding = new Thickness(12),
-                                                [!Button.CommandProperty] = new Binding("SendCommentCommand"),
-                                                [!InputElement.IsEnabledProperty] = new Binding("CanSendComment"),
+                                                [!Button.CommandProperty] = new Binding("AddCommentCommand"),
+                                                [!InputElement.IsEnabledProperty] = new Binding("CanComment"),
                                             },
                                         }
                                     },
@@ -609,9 +611,9 @@ public partial class ScreenshotGalleryPageView : ReactiveUserControl<ScreenshotG
         // the URL used by the gallery preview.
         var selectedLocalImage = new Image
         {
-            [!Visual.IsVisibleProperty] = new Binding("HasSelectedLocalScreenshot"),
+            [!Visual.IsVisibleProperty] = new Binding("HasSelectedLocal"),
             Stretch = Stretch.Uniform,
-            [!LocalImageLoader.SourceProperty] = new Binding("SelectedLocalScreenshot.FilePath"),
+            [!LocalImageLoader.SourceProperty] = new Binding("SelectedLocal.FilePath"),
         };
 
         // This mirrors the gallery view's grid with the same 310 px side panel and 134 px strip,
@@ -619,7 +621,7 @@ public partial class ScreenshotGalleryPageView : ReactiveUserControl<ScreenshotG
         var localView = new Grid
         {
             [Grid.RowProperty] = 4,
-            [!Visual.IsVisibleProperty] = new Binding("IsMyScreenshotsMode"),
+            [!Visual.IsVisibleProperty] = new Binding("IsPublishSection"),
             ColumnDefinitions = new ColumnDefinitions("*,20,310"),
             Children =
             {
@@ -651,7 +653,7 @@ public partial class ScreenshotGalleryPageView : ReactiveUserControl<ScreenshotG
                                                 selectedLocalImage,
                                                 new StackPanel
                                                 {
-                                                    [!Visual.IsVisibleProperty] = new Binding("!HasSelectedLocalScreenshot"),
+                                                    [!Visual.IsVisibleProperty] = new Binding("!HasSelectedLocal"),
                                                     HorizontalAlignment = HorizontalAlignment.Center,
                                                     VerticalAlignment = VerticalAlignment.Center,
                                                     Spacing = 12,
@@ -698,7 +700,7 @@ public partial class ScreenshotGalleryPageView : ReactiveUserControl<ScreenshotG
                                                     Foreground = SolidBrush(0xFFF4F7F5),
                                                     FontWeight = FontWeight.SemiBold,
                                                     TextTrimming = TextTrimming.CharacterEllipsis,
-                                                    [!TextBlock.TextProperty] = new Binding("SelectedLocalScreenshot.FileName")
+                                                    [!TextBlock.TextProperty] = new Binding("SelectedLocal.FileName")
                                                     {
                                                         FallbackValue = "Локальные скриншоты",
                                                     },
@@ -710,13 +712,13 @@ public partial class ScreenshotGalleryPageView : ReactiveUserControl<ScreenshotG
                                                         new TextBlock
                                                         {
                                                             Classes = { "caption" },
-                                                            [!TextBlock.TextProperty] = new Binding("SelectedLocalScreenshot.SizeText"),
+                                                            [!TextBlock.TextProperty] = new Binding("SelectedLocal.SizeDisplay"),
                                                             Margin = new Thickness(0, 0, 14, 0),
                                                         },
                                                         new TextBlock
                                                         {
                                                             Classes = { "caption" },
-                                                            [!TextBlock.TextProperty] = new Binding("SelectedLocalScreenshot.DateText"),
+                                                            [!TextBlock.TextProperty] = new Binding("SelectedLocal.CreatedAtDisplay"),
                                                         },
                                                     }
                                                 },
@@ -799,7 +801,7 @@ public partial class ScreenshotGalleryPageView : ReactiveUserControl<ScreenshotG
                                     Classes = { "FormBox" },
                                     Watermark = "Например, наш первый поезд",
                                     MaxLength = 120,
-                                    [!TextBox.TextProperty] = new Binding("PublishTitle"),
+                                    [!TextBox.TextProperty] = new Binding("UploadTitle"),
                                 },
                                 new TextBlock
                                 {
@@ -816,7 +818,7 @@ public partial class ScreenshotGalleryPageView : ReactiveUserControl<ScreenshotG
                                     TextWrapping = TextWrapping.Wrap,
                                     MinHeight = 90,
                                     MaxHeight = 140,
-                                    [!TextBox.TextProperty] = new Binding("PublishDescription"),
+                                    [!TextBox.TextProperty] = new Binding("UploadDescription"),
                                 },
                                 new TextBlock
                                 {
@@ -831,8 +833,8 @@ public partial class ScreenshotGalleryPageView : ReactiveUserControl<ScreenshotG
                                     Content = LauncherUiText.LauncherSubmitForReview,
                                     Padding = new Thickness(12),
                                     HorizontalAlignment = HorizontalAlignment.Stretch,
-                                    [!Button.CommandProperty] = new Binding("PublishScreenshotCommand"),
-                                    [!InputElement.IsEnabledProperty] = new Binding("CanPublish"),
+                                    [!Button.CommandProperty] = new Binding("UploadCommand"),
+                                    [!InputElement.IsEnabledProperty] = new Binding("CanUpload"),
                                 },
                                 new Border
                                 {
@@ -848,14 +850,14 @@ public partial class ScreenshotGalleryPageView : ReactiveUserControl<ScreenshotG
                                 },
                                 new TextBlock
                                 {
-                                    [!Visual.IsVisibleProperty] = new Binding("!HasMyPosts"),
+                                    [!Visual.IsVisibleProperty] = new Binding("!HasMyScreenshots"),
                                     Classes = { "caption" },
                                     Text = LauncherUiText.LauncherSubmittedScreenshotsAndTheirStatusesAppearHere,
                                     TextWrapping = TextWrapping.Wrap,
                                 },
                                 new ItemsControl
                                 {
-                                    [!ItemsControl.ItemsSourceProperty] = new Binding("MyPosts"),
+                                    [!ItemsControl.ItemsSourceProperty] = new Binding("MyScreenshots"),
                                     ItemTemplate = new FuncDataTemplate<LauncherScreenshotInfo>(CreateMyPostItem),
                                 },
                             }

@@ -1,0 +1,6 @@
+namespace Gml.Launcher.Core.Services;
+
+public interface ILocalizationService
+{
+    string GetString(string key);
+}
