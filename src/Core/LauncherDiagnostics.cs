@@ -1,4 +1,3 @@
-using System.Text;
 
 namespace Gml.Launcher.Core;
 
@@ -30,7 +29,7 @@ public static class LauncherDiagnostics
             try
             {
                 Directory.CreateDirectory(DataDirectory);
-                File.AppendAllText(LogPath, line + Environment.NewLine, Encoding.UTF8);
+                File.AppendAllText(LogPath, line + Environment.NewLine);
             }
             catch (IOException)
             {
