@@ -4,6 +4,7 @@ using Avalonia.Headless;
 using Avalonia.ReactiveUI;
 using Gml.Launcher;
 using Gml.Launcher.Core.Extensions;
+using Xunit;
 
 [assembly: AvaloniaTestApplication(typeof(RenviRen.Tests.TestAppBuilder))]
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
