@@ -84,6 +84,8 @@ public class LoginPageViewModel : PageViewModelBase
 
             if (!user.IsAuth)
             {
+                // The approval button sits on the password form, under the code overlay.
+                IsTwoFactorRequired &= !IsDeviceApprovalRequired;
                 Errors = [message, .. details.Where(detail => detail != message)];
                 return;
             }
