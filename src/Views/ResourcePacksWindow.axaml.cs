@@ -97,7 +97,7 @@ public partial class ResourcePacksWindow : Window
             Status.Text = "Установлено в " + FolderName + ": " + file;
         }
         catch (OperationCanceledException) when (_lifetime.IsCancellationRequested) { }
-        catch (Exception ex) { Status.Text = ex is InvalidOperationException or System.IO.IOException ? ex.Message : "Не удалось скачать файл с Modrinth."; }
+        catch (Exception ex) { Status.Text = ex is InvalidOperationException or System.IO.IOException or System.IO.InvalidDataException ? ex.Message : "Не удалось скачать файл с Modrinth."; }
         finally { SetBusy(false); }
     }
     private void SetBusy(bool value)
