@@ -45,8 +45,10 @@ public static class AsyncUrlImageLoader
 
         try
         {
+            // Avalonia properties may be read only on the UI thread, so the width is taken here.
+            var width = GetDecodeWidth(image);
             var bytes = await Client.GetByteArrayAsync(url);
-            var bitmap = await Task.Run(() => Decode(bytes, GetDecodeWidth(image)));
+            var bitmap = await Task.Run(() => Decode(bytes, width));
             if (useCache)
                 Cache[url!] = bitmap;
             // A newer URL may have been set while this one downloaded.

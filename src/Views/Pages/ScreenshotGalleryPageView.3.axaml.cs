@@ -51,7 +51,7 @@ public partial class ScreenshotGalleryPageView : ReactiveUserControl<ViewModels.
 
         button.Content = new Grid
         {
-            RowDefinitions = new RowDefinitions("92,6,Auto"),
+            RowDefinitions = new RowDefinitions("62,6,Auto"),
             Children =
             {
                 new Border { CornerRadius = new CornerRadius(10), ClipToBounds = true, Background = new ImmutableSolidColorBrush(0xFF0A0D0C), Child = image },
