@@ -14,7 +14,7 @@ namespace Gml.Client;
 public sealed partial class GmlClientManager : IGmlClientManager
 {
     // The backend refuses larger uploads; checking here first spares sending the file only to be refused.
-    private const long MaxScreenshotBytes = 10 * 1024 * 1024;
+    private const long MaxScreenshotBytes = 8 * 1024 * 1024;
 
     public GmlClientManager(Uri hostUri, string installationDirectory)
     {
@@ -87,7 +87,7 @@ public sealed partial class GmlClientManager : IGmlClientManager
         if (!file.Exists)
             throw new FileNotFoundException("Файл скриншота не найден", filePath);
         if (file.Length > MaxScreenshotBytes)
-            return new ResponseMessage<LauncherScreenshotInfo> { Message = "Файл больше 10 МБ", StatusCode = (int)HttpStatusCode.RequestEntityTooLarge };
+            return new ResponseMessage<LauncherScreenshotInfo> { Message = "Файл больше 8 МБ", StatusCode = (int)HttpStatusCode.RequestEntityTooLarge };
 
         await using var stream = file.OpenRead();
         var filePart = new StreamContent(stream);

@@ -51,7 +51,7 @@ var sessions = new Dictionary<string, Session>();
 var pendingDevices = new Dictionary<string, PendingDevice>();
 var gate = new object(); // one lock for every mutable collection; traffic here is tiny
 var sessionLifetime = TimeSpan.FromDays(30);
-const long maxUpload = 10 * 1024 * 1024;
+const long maxUpload = 8 * 1024 * 1024;
 
 var app = builder.Build();
 if (ownRuntimeDir)
@@ -297,7 +297,7 @@ app.MapPost("/api/v1/screenshots", async (HttpRequest r) =>
     var file = form.Files.GetFile("file");
     var title = form["title"].ToString().Trim();
     if (file is null || file.Length == 0) return Error(400, "Файл пуст");
-    if (file.Length > maxUpload) return Error(400, "Файл больше 10 МБ");
+    if (file.Length > maxUpload) return Error(400, "Файл больше 8 МБ");
     if (title.Length == 0) return Error(400, "Укажите название скриншота");
     if (title.Length > 100) return Error(400, "Название длиннее 100 символов");
 
