@@ -354,7 +354,8 @@ public class ProfilePageViewModel : PageViewModelBase
     /// Relative URLs from the server are resolved against HostUri.
     /// </summary>
     private string ToAbsoluteUrl(string url)
-        => Uri.TryCreate(url, UriKind.Absolute, out var absolute)
+        // On Unix a rooted path such as "/capes/x.png" parses as an absolute file URI; it is still relative to HostUri.
+        => Uri.TryCreate(url, UriKind.Absolute, out var absolute) && !absolute.IsFile
             ? absolute.ToString()
             : new Uri(_manager.HostUri, url).ToString();
 
