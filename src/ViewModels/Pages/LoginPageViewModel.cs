@@ -84,8 +84,13 @@ public class LoginPageViewModel : PageViewModelBase
 
             if (!user.IsAuth)
             {
-                // The approval button sits on the password form, under the code overlay.
-                IsTwoFactorRequired &= !IsDeviceApprovalRequired;
+                // The approval button sits on the password form, under the code overlay; the used
+                // code is spent, so the next overlay starts empty.
+                if (IsDeviceApprovalRequired)
+                {
+                    IsTwoFactorRequired = false;
+                    TwoFactorCode = string.Empty;
+                }
                 Errors = [message, .. details.Where(detail => detail != message)];
                 return;
             }
