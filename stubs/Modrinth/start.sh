@@ -48,8 +48,9 @@ else
   say "building"
   dotnet build "$DIR/Modrinth.Stub.csproj" -c Release -nologo -v q -clp:ErrorsOnly >&2
   rm -f "$RUN/server.pid"
-  # setsid + nohup: the server outlives this script and the shell (and process group) that ran it.
-  (cd "$DIR" && setsid nohup dotnet bin/Release/net10.0/Modrinth.Stub.dll --pidfile "$RUN/server.pid" >"$RUN/server.log" 2>&1 </dev/null &)
+  # setsid -f forks into a new session, so the server outlives this script and holds none of its
+  # output (a caller's $(...) would otherwise wait for the server to end).
+  (cd "$DIR" && exec setsid -f nohup dotnet bin/Release/net10.0/Modrinth.Stub.dll --pidfile "$RUN/server.pid" >"$RUN/server.log" 2>&1 </dev/null)
   for _ in $(seq 60); do
     up && break
     if [ -n "$(pid)" ] && ! kill -0 "$(pid)" 2>/dev/null; then say "server exited:"; tail -20 "$RUN/server.log" >&2; exit 1; fi
