@@ -18,8 +18,7 @@ public class DiagnosticsTests
     [AvaloniaFact]
     public async Task Diagnostics_page_from_the_overview_runs_seven_checks_sums_them_up_and_writes_the_support_archive()
     {
-        var window = new MainWindowViewModel(null, await SignIn("steve", "steve123"));
-        var overview = Assert.IsType<OverviewPageViewModel>(await window.StartPage);
+        var (window, overview) = await OpenOverview();
 
         await Execute(overview.OpenDiagnosticsCommand);
         var page = Assert.IsType<DiagnosticsPageViewModel>(window.Router.GetCurrentViewModel());

@@ -7,15 +7,6 @@ namespace RenviRen.Tests;
 
 public class OverviewTests
 {
-    private static async Task<(MainWindowViewModel Window, OverviewPageViewModel Overview)> OpenOverview()
-    {
-        var user = await SignIn("steve", "steve123");
-        var window = new MainWindowViewModel(null, user);
-        var overview = Assert.IsType<OverviewPageViewModel>(await window.StartPage);
-        await overview.Loading;
-        return (window, overview);
-    }
-
     [AvaloniaFact]
     public async Task Play_brings_the_chosen_servers_files_and_hides_the_window_while_the_game_runs()
     {

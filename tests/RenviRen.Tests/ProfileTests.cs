@@ -26,9 +26,8 @@ public class ProfileTests
     [AvaloniaFact]
     public async Task Overview_opens_the_profile_whose_refresh_brings_textures_cape_links_and_the_rendered_character()
     {
-        var user = await SignIn("steve", "steve123");
-        var window = new MainWindowViewModel(null, user);
-        var overview = Assert.IsType<OverviewPageViewModel>(await window.StartPage);
+        var (window, overview) = await OpenOverview();
+        var user = overview.User;
 
         await Execute(overview.OpenProfileCommand);
         var profile = Assert.IsType<ProfilePageViewModel>(window.Router.GetCurrentViewModel());

@@ -27,8 +27,7 @@ public class ResourcePackTests
         // fails with PartialChain, which would read as a launcher fault.
         Assert.False(string.IsNullOrEmpty(Environment.GetEnvironmentVariable("SSL_CERT_FILE")),
             "SSL_CERT_FILE is not set: run `eval \"$(stubs/Modrinth/start.sh)\"` before `dotnet test`.");
-        var overview = Assert.IsType<OverviewPageViewModel>(await new MainWindowViewModel(null, await SignIn("steve", "steve123")).StartPage);
-        await overview.Loading;
+        var (_, overview) = await OpenOverview();
         var profile = overview.ListViewModel.SelectedProfile!;
         var folder = await overview.ResolvePackFolder(profile, shaders);
         if (Directory.Exists(folder))

@@ -35,8 +35,7 @@ public class ScreenshotTests
     /// <summary>Opens the page the way the overview does and waits for its first load.</summary>
     private static async Task<ScreenshotGalleryPageViewModel> OpenPage(string login, string password)
     {
-        var window = new MainWindowViewModel(null, await SignIn(login, password));
-        var overview = Assert.IsType<OverviewPageViewModel>(await window.StartPage);
+        var (window, overview) = await OpenOverview(login, password);
         await Execute(overview.OpenScreenshotsCommand);
         var page = Assert.IsType<ScreenshotGalleryPageViewModel>(window.Router.GetCurrentViewModel());
         for (var i = 0; page.IsBusy && i < 500; i++)

@@ -17,8 +17,7 @@ public class SeasonTests
     [AvaloniaFact]
     public async Task Season_page_from_the_overview_shows_wallet_and_quests_refresh_reloads_and_back_returns()
     {
-        var window = new MainWindowViewModel(null, await SignIn("steve", "steve123"));
-        var overview = Assert.IsType<OverviewPageViewModel>(await window.StartPage);
+        var (window, overview) = await OpenOverview();
 
         await Execute(overview.OpenSeasonCommand);
         var season = Assert.IsType<SeasonPageViewModel>(window.Router.GetCurrentViewModel());

@@ -5,6 +5,8 @@ using System.Windows.Input;
 using Gml.Client.Interfaces;
 using Gml.Client.Models;
 using Gml.Launcher.Core.Services;
+using Gml.Launcher.ViewModels;
+using Gml.Launcher.ViewModels.Pages;
 using ReactiveUI;
 using Splat;
 
@@ -31,6 +33,16 @@ public static class Session
         }
         Assert.True(user.IsAuth);
         return user;
+    }
+
+    /// <summary>Signs in, then opens the main window on the overview as the program does, its lists loaded.</summary>
+    public static async Task<(MainWindowViewModel Window, OverviewPageViewModel Overview)> OpenOverview(
+        string login = "steve", string password = "steve123")
+    {
+        var window = new MainWindowViewModel(null, await SignIn(login, password));
+        var overview = Assert.IsType<OverviewPageViewModel>(await window.StartPage);
+        await overview.Loading;
+        return (window, overview);
     }
 
     public static async Task Execute(ICommand command) => await ((ReactiveCommand<Unit, Unit>)command).Execute();
