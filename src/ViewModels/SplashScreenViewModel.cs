@@ -103,6 +103,7 @@ public class SplashScreenViewModel : WindowViewModelBase
         if (string.IsNullOrWhiteSpace(feed))
             return;
 
+        string? downloaded = null;
         try
         {
             var updates = new UpdateManager(new SimpleWebSource(feed));
@@ -115,13 +116,19 @@ public class SplashScreenViewModel : WindowViewModelBase
 
             IsIndeterminate = false;
             await updates.DownloadUpdatesAsync(update, percent => Progress = 50 + percent / 4.0);
-            await ReleaseTrust.VerifyUpdate(feed, Velopack.Locators.VelopackLocator.Current.PackagesDir!, update.TargetFullRelease.FileName);
+            var packages = Velopack.Locators.VelopackLocator.Current.PackagesDir!;
+            downloaded = Path.Combine(packages, update.TargetFullRelease.FileName);
+            await ReleaseTrust.VerifyUpdate(feed, packages, update.TargetFullRelease.FileName);
             StatusText = "Устанавливаем обновление…";
-            updates.ApplyUpdatesAndRestart(update.TargetFullRelease);
+            // The restarted version gets the same arguments (--host, --update-feed) as this one.
+            updates.ApplyUpdatesAndRestart(update.TargetFullRelease, Environment.GetCommandLineArgs()[1..]);
         }
         catch (Exception exception)
         {
             LauncherDiagnostics.WriteException(exception);
+            // Velopack applies any newer package it finds at the next start, so a refused one goes.
+            if (downloaded is not null)
+                File.Delete(downloaded);
             StatusText = exception is System.Security.Cryptography.CryptographicException
                 ? "Обновление не прошло проверку подписи, остаётся текущая версия."
                 : "Не удалось проверить обновления, остаётся текущая версия.";
