@@ -1,7 +1,8 @@
 #!/usr/bin/env bash
 # Starts the stand-ins (backend, two game servers, Modrinth) on 127.0.0.1, then the launcher pointed at
 # them. Run as root from the repository (Modrinth binds port 443 and adds two /etc/hosts lines).
-# Without a display it uses xvfb-run. Everything it started stops when the launcher closes.
+# Without a display it uses xvfb-run. Everything it started stops when the launcher closes; the backend
+# keeps its sign-ins and approved devices in stubs/GmlBackend/state/ for the next run.
 set -euo pipefail
 cd "$(dirname "$0")/.."
 PORT="${RENVIREN_BACKEND_PORT:-5055}"
@@ -10,7 +11,7 @@ dotnet build src/RenviRen.csproj -v q -nologo
 dotnet build stubs/GmlBackend/GmlBackend.csproj -v q -nologo
 dotnet build stubs/GameServer/GameServer.csproj -v q -nologo
 
-dotnet stubs/GmlBackend/bin/Debug/net10.0/GmlBackend.dll --port "$PORT" &
+dotnet stubs/GmlBackend/bin/Debug/net10.0/GmlBackend.dll --port "$PORT" --state-dir stubs/GmlBackend/state &
 BACKEND=$!
 dotnet stubs/GameServer/bin/Debug/net10.0/GameServer.dll 25565 25566 &
 GAMESERVER=$!

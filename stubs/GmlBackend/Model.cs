@@ -110,6 +110,7 @@ public sealed class CommentRecord
 public sealed record SignInRequest(string? Login, string? Password, string? Hwid, string? TwoFactorCode);
 public sealed record CommentRequest(string? Body);
 public sealed record Session(string User, DateTimeOffset ExpiresAt);
+public sealed record BackendState(Dictionary<string, Session> Sessions, Dictionary<string, List<string>> Devices);
 public sealed record PendingDevice(string User, string Hwid, DateTimeOffset ExpiresAt);
 
 /// <summary>RFC 6238 time-based codes (HMAC-SHA1, 30 s steps, 6 digits) over an RFC 4648 base32 secret.</summary>

@@ -6,7 +6,8 @@
 //
 // Options (any order): --port 5055 (binds http://127.0.0.1:PORT, the default) or --urls URL,
 // --data DIR (the shipped data folder), --game-file PATH (the game stand-in, default ../Game/RenviRenGame.java),
-// --runtime-dir DIR (uploads; default a temp folder removed at exit).
+// --runtime-dir DIR (uploads; default a temp folder removed at exit),
+// --state-dir DIR (sessions and approved devices kept in DIR/state.json across restarts; default memory only).
 using System.Net;
 using System.Security.Cryptography;
 using System.Text.Json;
@@ -52,6 +53,23 @@ var pendingDevices = new Dictionary<string, PendingDevice>();
 var gate = new object(); // one lock for every mutable collection; traffic here is tiny
 var sessionLifetime = TimeSpan.FromDays(30);
 const long maxUpload = 8 * 1024 * 1024;
+
+// A real backend keeps sign-ins and approved devices across its restarts; with --state-dir so does this one.
+var stateFile = string.IsNullOrWhiteSpace(config["state-dir"]) ? null : Path.GetFullPath(Path.Combine(config["state-dir"]!, "state.json"));
+if (stateFile is not null && File.Exists(stateFile))
+{
+    var state = JsonSerializer.Deserialize<BackendState>(File.ReadAllText(stateFile), json)!;
+    foreach (var (token, session) in state.Sessions) sessions[token] = session;
+    foreach (var (name, devices) in state.Devices)
+        if (FindUser(name) is { } user) user.Devices = user.Devices.Union(devices).ToList();
+}
+// Called under the gate after a change to sessions or devices.
+void SaveState()
+{
+    if (stateFile is null) return;
+    Directory.CreateDirectory(Path.GetDirectoryName(stateFile)!);
+    File.WriteAllText(stateFile, JsonSerializer.Serialize(new BackendState(sessions, users.ToDictionary(u => u.Name, u => u.Devices)), json));
+}
 
 var app = builder.Build();
 if (ownRuntimeDir)
@@ -136,6 +154,7 @@ app.MapPost("/api/v1/auth/signin", (HttpRequest r, SignInRequest body) =>
         var token = NewToken();
         var expiresAt = DateTimeOffset.UtcNow.Add(sessionLifetime);
         sessions[token] = new Session(user.Name, expiresAt);
+        SaveState();
         return Results.Ok(UserJson(r, user, token, expiresAt));
     }
 });
@@ -161,6 +180,7 @@ app.MapGet("/devices/approve", (string? token) =>
             return Html("Ссылка недействительна", "<p>Ссылка устарела или уже использована. Войдите в лаунчер ещё раз.</p>", 404);
         var user = FindUser(pending.User)!;
         if (!user.Devices.Contains(pending.Hwid)) user.Devices.Add(pending.Hwid);
+        SaveState();
         return Html("Устройство подтверждено",
             $"<p>Новое устройство добавлено в аккаунт <b>{WebUtility.HtmlEncode(user.Name)}</b>. Вернитесь в лаунчер и войдите снова.</p>");
     }
