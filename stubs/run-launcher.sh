@@ -15,7 +15,7 @@ dotnet stubs/GmlBackend/bin/Debug/net10.0/GmlBackend.dll --port "$PORT" --state-
 BACKEND=$!
 dotnet stubs/GameServer/bin/Debug/net10.0/GameServer.dll 25565 25566 &
 GAMESERVER=$!
-trap 'kill $BACKEND $GAMESERVER 2>/dev/null || true' EXIT
+trap 'kill $BACKEND $GAMESERVER 2>/dev/null || true; stubs/Modrinth/stop.sh --clean-hosts > /dev/null' EXIT
 eval "$(stubs/Modrinth/start.sh)"
 
 launch=(dotnet src/bin/Debug/net10.0/RenviRen.dll --host "http://127.0.0.1:$PORT")
