@@ -189,14 +189,22 @@ public sealed class DiagnosticsPageViewModel : PageViewModelBase
             var standardErrorTask = process.StandardError.ReadToEndAsync();
             var standardOutputTask = process.StandardOutput.ReadToEndAsync();
             using var timeout = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(6));
-            // The token cancels only the wait, which throws OperationCanceledException. Keep the 6
-            // seconds in step with the message in the catch below.
-            await process.WaitForExitAsync(timeout.Token).ConfigureAwait(true);
+            // The token cancels the wait, which throws OperationCanceledException; a java that has
+            // not exited by then is killed. Keep the 6 seconds in step with the message in the catch
+            // below.
+            try
+            {
+                await process.WaitForExitAsync(timeout.Token).ConfigureAwait(true);
+            }
+            catch (OperationCanceledException)
+            {
+                process.Kill(true);
+                throw;
+            }
 
             var standardError = await standardErrorTask.ConfigureAwait(true);
             var standardOutput = await standardOutputTask.ConfigureAwait(true);
             var output = string.Join(" ", new[] { standardError, standardOutput })
-                .Replace(Environment.NewLine, " ", StringComparison.Ordinal)
                 .Trim();
             var firstLine = output.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries)
                 .FirstOrDefault() ?? output;

@@ -210,8 +210,8 @@ public class ProfilePageViewModel : PageViewModelBase
             // skipped.
             var staticCapeUrl = ResolveTextureUrl(
                 result,
-                "FullCapeUrl",
                 "TextureCapeAnimatedUrl",
+                "FullCapeUrl",
                 "TextureCapeUrl",
                 "ExternalTextureCapeUrl");
 
