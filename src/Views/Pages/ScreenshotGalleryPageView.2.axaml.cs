@@ -1,6 +1,0 @@
-using Avalonia.ReactiveUI;
-using Gml.Launcher.ViewModels.Pages;
-
-namespace Gml.Launcher.Views.Pages;
-
-public partial class ScreenshotGalleryPageView : ReactiveUserControl<ScreenshotGalleryPageViewModel>;
