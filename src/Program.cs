@@ -38,7 +38,7 @@ class Program
             // Kept early: Velopack install and update hooks may exit the process here.
             VelopackApp.Build().Run();
             LauncherDiagnostics.Write("Startup: updater initialized");
-            DeviceProofTransport.ConfigurePilot();
+            DeviceProofTransport.ConfigureDeviceId();
             LauncherDiagnostics.Write("Startup: authentication configured");
             // Errors in ReactiveUI pipelines are logged and reported here instead of crashing the
             // app.

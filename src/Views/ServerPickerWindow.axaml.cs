@@ -125,7 +125,7 @@ public partial class ServerPickerWindow : Window
     {
         // Presses on buttons are ignored so dots and arrows keep working. Capture keeps the moves
         // arriving even when the pointer leaves the stage.
-        if (!e.GetCurrentPoint(Stage).Properties.IsLeftButtonPressed || e.Source is Button || e.Source is Avalonia.Visual v2 && v2.GetVisualAncestors().OfType<Button>().Any()) return; _pressedCard = e.Source is Avalonia.Visual v ? _cards.IndexOf(v as Components.ServerPickerCard ?? v.GetVisualAncestors().OfType<Components.ServerPickerCard>().FirstOrDefault()!) : -1; _press = e.GetPosition(Stage); _dragging = false; e.Pointer.Capture(Stage);
+        if (!e.GetCurrentPoint(Stage).Properties.IsLeftButtonPressed || e.Source is Button || e.Source is Avalonia.Visual visual && visual.GetVisualAncestors().OfType<Button>().Any()) return; _pressedCard = e.Source is Avalonia.Visual v ? _cards.IndexOf(v as Components.ServerPickerCard ?? v.GetVisualAncestors().OfType<Components.ServerPickerCard>().FirstOrDefault()!) : -1; _press = e.GetPosition(Stage); _dragging = false; e.Pointer.Capture(Stage);
     }
 
     private void StageMoved(object? sender, PointerEventArgs e)

@@ -24,7 +24,7 @@ public static class Session
     /// <summary>Signs in from this machine's device, approving it on the site when asked.</summary>
     public static async Task<ILauncherUser> SignIn(string login, string password)
     {
-        DeviceProofTransport.ConfigurePilot();
+        DeviceProofTransport.ConfigureDeviceId();
         var (user, _, _) = await Manager.Auth(login, password, DeviceProofTransport.DeviceId);
         if (user is AuthLauncherUser { DeviceApprovalUrl: { Length: > 0 } url })
         {

@@ -12,7 +12,7 @@ public class SignInTests
     private static async Task<(MainWindowViewModel Window, LoginPageViewModel Login)> OpenLoginPage()
     {
         File.Delete(LoginPageViewModel.SessionPath);
-        DeviceProofTransport.ConfigurePilot();
+        DeviceProofTransport.ConfigureDeviceId();
         var window = new MainWindowViewModel(null, null);
         return (window, Assert.IsType<LoginPageViewModel>(await window.StartPage));
     }

@@ -8,7 +8,7 @@ public static class DeviceProofTransport
 {
     public static string DeviceId { get; private set; } = string.Empty;
 
-    public static void ConfigurePilot()
+    public static void ConfigureDeviceId()
     {
         var path = Path.Combine(LauncherDiagnostics.DataDirectory, "device.id");
         if (File.Exists(path) && File.ReadAllText(path).Trim() is { Length: 32 } stored)

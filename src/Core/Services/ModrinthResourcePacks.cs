@@ -54,7 +54,7 @@ namespace Gml.Launcher.Core.Services
             using var releases = JsonDocument.Parse(releasesJson);
             // Stable releases come first, then later date_published by ordinal string order.
             // Inside each release the primary file comes first, and the first .zip found wins.
-            var release = releases.RootElement.EnumerateArray()
+            var file = releases.RootElement.EnumerateArray()
                 .Where(release => release.GetProperty("game_versions").EnumerateArray().Any(v => v.GetString() == version))
                 .OrderByDescending(release => Text(release, "version_type") == "release")
                 .ThenByDescending(release => Text(release, "date_published"), StringComparer.Ordinal)
@@ -63,13 +63,13 @@ namespace Gml.Launcher.Core.Services
                 .FirstOrDefault(file => Text(file, "filename").EndsWith(".zip", StringComparison.OrdinalIgnoreCase));
             // FirstOrDefault on an empty sequence gives a default JsonElement, whose kind is
             // Undefined.
-            if (release.ValueKind == JsonValueKind.Undefined) throw new InvalidOperationException("Для выбранной версии Minecraft нет подходящего ZIP-архива.");
-            var name = Text(release, "filename");
+            if (file.ValueKind == JsonValueKind.Undefined) throw new InvalidOperationException("Для выбранной версии Minecraft нет подходящего ZIP-архива.");
+            var name = Text(file, "filename");
             // A name with a separator or a colon is rejected, so it stays one path segment.
             if (name.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 || name.Contains('/') || name.Contains('\\') || name.Contains(':')) throw new InvalidDataException("Недопустимое имя файла Modrinth.");
-            if (!Uri.TryCreate(Text(release, "url"), UriKind.Absolute, out var uri) || uri.Scheme != Uri.UriSchemeHttps || uri.Host != "cdn.modrinth.com") throw new InvalidDataException("Недопустимый адрес файла Modrinth.");
-            var expected = Convert.FromHexString(Text(release.GetProperty("hashes"), "sha512"));
-            var size = release.GetProperty("size").GetInt64();
+            if (!Uri.TryCreate(Text(file, "url"), UriKind.Absolute, out var uri) || uri.Scheme != Uri.UriSchemeHttps || uri.Host != "cdn.modrinth.com") throw new InvalidDataException("Недопустимый адрес файла Modrinth.");
+            var expected = Convert.FromHexString(Text(file.GetProperty("hashes"), "sha512"));
+            var size = file.GetProperty("size").GetInt64();
             // The hash must be exactly 64 bytes. A missing sha512 gives an empty array and fails
             // here. Size must be 1 to 536870912 bytes.
             if (expected.Length != SHA512.HashSizeInBytes || size <= 0 || size > MaxBytes) throw new InvalidDataException("Размер файла превышает 512 МБ или отсутствует контрольная сумма.");
@@ -82,8 +82,7 @@ namespace Gml.Launcher.Core.Services
                 if (new FileInfo(target).Attributes.HasFlag(FileAttributes.ReparsePoint)) throw new IOException("Файл назначения перенаправлен.");
                 await using (var existing = File.OpenRead(target))
                 {
-                    var sameLength = existing.Length == size;
-                    if (sameLength && CryptographicOperations.FixedTimeEquals(await SHA512.HashDataAsync(existing, token), expected))
+                    if (existing.Length == size && CryptographicOperations.FixedTimeEquals(await SHA512.HashDataAsync(existing, token), expected))
                         return name;
                 }
                 throw new IOException("Файл с таким именем уже есть в resourcepacks. Сначала переименуйте его.");

@@ -20,15 +20,15 @@ namespace Gml.Launcher.ViewModels.Pages;
 public class ProfilePageViewModel : PageViewModelBase
 {
     private readonly IGmlClientManager _manager;
-    [ReactiveAttribute] public string TextureUrl { get; set; }
-    [ReactiveAttribute] public string CapeUrl { get; set; }
-    [ReactiveAttribute] public bool HasCape { get; set; }
-    [ReactiveAttribute] public bool HasAnimatedCape { get; set; }
-    [ReactiveAttribute] public bool IsBusy { get; set; }
-    [ReactiveAttribute] public string ProfileLoadStatus { get; set; }
-    [ReactiveAttribute] public string SkinStatusText { get; set; }
-    [ReactiveAttribute] public string CapeStatusText { get; set; }
-    [ReactiveAttribute] public ILauncherUser LauncherUser { get; set; }
+    [Reactive] public string TextureUrl { get; set; }
+    [Reactive] public string CapeUrl { get; set; }
+    [Reactive] public bool HasCape { get; set; }
+    [Reactive] public bool HasAnimatedCape { get; set; }
+    [Reactive] public bool IsBusy { get; set; }
+    [Reactive] public string ProfileLoadStatus { get; set; }
+    [Reactive] public string SkinStatusText { get; set; }
+    [Reactive] public string CapeStatusText { get; set; }
+    [Reactive] public ILauncherUser LauncherUser { get; set; }
     
     internal ProfilePageViewModel(
         IScreen screen,
@@ -82,7 +82,7 @@ public class ProfilePageViewModel : PageViewModelBase
             var authResult = await _manager.Auth(LauncherUser.AccessToken);
             // The statuses change only for an authenticated result. Otherwise they keep their
             // previous text.
-            if (authResult.Item1 is AuthLauncherUser authUser && authUser.IsAuth)
+            if (authResult.User is AuthLauncherUser authUser && authUser.IsAuth)
             {
                 TwitchLinkStatus = FormatLinkStatus(authUser.TwitchLinked);
                 DiscordLinkStatus = FormatLinkStatus(authUser.DiscordLinked);
@@ -208,7 +208,7 @@ public class ProfilePageViewModel : PageViewModelBase
             // Names are tried in this order and the first non-blank string wins, so the animated
             // cape URL takes precedence over the plain one. Names the result type lacks are
             // skipped.
-            var staticCapeUrl = ResolveTextureUrl(
+            var textureCapeUrl = ResolveTextureUrl(
                 result,
                 "TextureCapeAnimatedUrl",
                 "FullCapeUrl",
@@ -220,7 +220,7 @@ public class ProfilePageViewModel : PageViewModelBase
             // lookup, and animation is then inferred from that URL alone.
             if (string.IsNullOrWhiteSpace(resolvedCape.Url))
             {
-                resolvedCape = (staticCapeUrl, IsAnimatedTexture(staticCapeUrl));
+                resolvedCape = (textureCapeUrl, IsAnimatedTexture(textureCapeUrl));
             }
 
             CapeUrl = resolvedCape.Url;

@@ -194,7 +194,7 @@ public partial class ScreenshotGalleryPageView : ReactiveUserControl<ScreenshotG
             Padding = new Thickness(18, 0),
             Height = 36,
         };
-        // The two tab buttons bind "selected" to opposite values of IsMyScreenshotsMode, so
+        // The two tab buttons bind "selected" to opposite values of IsPublishSection, so
         // exactly one tab is highlighted at any time.
         galleryTabButton.BindClass("selected", new Binding("!IsPublishSection"), null);
 
@@ -209,7 +209,7 @@ public partial class ScreenshotGalleryPageView : ReactiveUserControl<ScreenshotG
         myScreenshotsTabButton.BindClass("selected", new Binding("IsPublishSection"), null);
 
         // The tabs sit in row 2 of the root grid. Both action buttons share column 2 and bind
-        // visibility to opposite values of IsMyScreenshotsMode. Gallery mode shows "add
+        // visibility to opposite values of IsPublishSection. Gallery mode shows "add
         // screenshot", which only switches to the local tab; local mode shows the folder button.
         var tabs = new Grid
         {
@@ -296,7 +296,7 @@ public partial class ScreenshotGalleryPageView : ReactiveUserControl<ScreenshotG
         selectedScreenshotImage[!AsyncUrlImageLoader.SourceProperty] = new Binding("SelectedCommunity.ImageUrl");
 
         // The gallery and local views both occupy root row 4 and show on opposite values of
-        // IsMyScreenshotsMode, so only one is visible at a time. The main area stretches, followed
+        // IsPublishSection, so only one is visible at a time. The main area stretches, followed
         // by a 20 px gap and a side panel fixed at 310 px.
         var galleryView = new Grid
         {
@@ -327,7 +327,7 @@ public partial class ScreenshotGalleryPageView : ReactiveUserControl<ScreenshotG
                                     {
                                         // This empty state and the preview grid below share one
                                         // cell and bind to opposite values of
-                                        // HasSelectedScreenshot.
+                                        // HasSelectedCommunity.
                                         [!Visual.IsVisibleProperty] = new Binding("!HasSelectedCommunity"),
                                         VerticalAlignment = VerticalAlignment.Center,
                                         HorizontalAlignment = HorizontalAlignment.Center,
@@ -482,7 +482,7 @@ public partial class ScreenshotGalleryPageView : ReactiveUserControl<ScreenshotG
                             new StackPanel
                             {
                                 // This placeholder pairs with the comments grid below through
-                                // opposite HasSelectedScreenshot values. In that grid, the header,
+                                // opposite HasSelectedCommunity values. In that grid, the header,
                                 // list and composer sit in rows 0, 2 and 4 with 16 px gaps, and
                                 // the list takes whatever height is left.
                                 [!Visual.IsVisibleProperty] = new Binding("!HasSelectedCommunity"),
@@ -577,7 +577,7 @@ public partial class ScreenshotGalleryPageView : ReactiveUserControl<ScreenshotG
                                                 // MaxLength caps typed or pasted input at 1200
                                                 // characters. The box grows with its text from 78 px
                                                 // up to 112 px and scrolls beyond that. Sending is
-                                                // enabled only through CanSendComment.
+                                                // enabled only through CanComment.
                                                 Classes = { "FormBox" },
                                                 Watermark = "Написать комментарий…",
                                                 MaxLength = 1200,
@@ -694,7 +694,7 @@ public partial class ScreenshotGalleryPageView : ReactiveUserControl<ScreenshotG
                                                 new TextBlock
                                                 {
                                                     // FallbackValue is used when the path cannot be
-                                                    // resolved, such as when SelectedLocalScreenshot is
+                                                    // resolved, such as when SelectedLocal is
                                                     // null. The heading then reads "Локальные скриншоты"
                                                     // instead of staying blank.
                                                     Foreground = SolidBrush(0xFFF4F7F5),
@@ -780,7 +780,7 @@ public partial class ScreenshotGalleryPageView : ReactiveUserControl<ScreenshotG
                                     // px top margin opens 20 px below the intro text, and the
                                     // description label's 2 px gives 14 px. The title is capped at
                                     // 120 characters and the description at 1000. Submitting is
-                                    // enabled only through CanPublish.
+                                    // enabled only through CanUpload.
                                     Classes = { "heading" },
                                     Text = LauncherUiText.LauncherPublishScreenshot,
                                 },
