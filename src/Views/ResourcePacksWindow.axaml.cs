@@ -64,8 +64,8 @@ public partial class ResourcePacksWindow : Window
     /// </summary>
     private Task Search() { if (_busy) return Task.CompletedTask; _query = Query.Text?.Trim() ?? ""; return Load(0); }
     private async void SearchClicked(object? s, RoutedEventArgs e) => await Search();
-    private async void PreviousClicked(object? s, RoutedEventArgs e) => await Load(Math.Max(0, _offset - 16));
-    private async void NextClicked(object? s, RoutedEventArgs e) => await Load(_offset + 16);
+    private async void PreviousClicked(object? s, RoutedEventArgs e) => await Load(Math.Max(0, _offset - ModrinthResourcePacks.PageSize));
+    private async void NextClicked(object? s, RoutedEventArgs e) => await Load(_offset + ModrinthResourcePacks.PageSize);
     /// <summary>
     /// The guard skips SelectionChanged raised before the full constructor has run. Index 1 is the
     /// shaders tab.
@@ -106,8 +106,8 @@ public partial class ResourcePacksWindow : Window
         Results.IsEnabled = SearchButton.IsEnabled = !value;
         Categories.IsEnabled = !value;
         Previous.IsEnabled = !value && _offset > 0;
-        // 16 is the page step used by Previous and Next. Offset 32 with a total of 40 gives 48, so
+        // PageSize is the step of Previous and Next. Offset 32 with a total of 40 gives 48, so
         // Next is disabled.
-        Next.IsEnabled = !value && _offset + 16 < _total;
+        Next.IsEnabled = !value && _offset + ModrinthResourcePacks.PageSize < _total;
     }
 }

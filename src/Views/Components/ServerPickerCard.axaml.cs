@@ -2,11 +2,8 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Data;
 using Avalonia.Markup.Xaml;
-using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
-using System.CodeDom.Compiler;
 using System;
-using System.Diagnostics.CodeAnalysis;
 
 namespace Gml.Launcher.Views.Components;
 

@@ -22,9 +22,9 @@ public partial class OverviewPageView : ReactiveUserControl<OverviewPageViewMode
         var card = new Border();
         card.Classes.Add("EmeraldCard");
         // Local values outrank setters from the EmeraldCard style class.
-        card.CornerRadius = new CornerRadius(16.0, 16.0, 16.0, 16.0);
-        card.Margin = new Thickness(0.0, 0.0, 4.0, 10.0);
-        card.Padding = new Thickness(14.0, 14.0, 14.0, 14.0);
+        card.CornerRadius = new CornerRadius(16);
+        card.Margin = new Thickness(0, 0, 4, 10);
+        card.Padding = new Thickness(14);
 
         // The star column takes whatever width is left after the 44-pixel icon column and the Auto
         // date column, so a long description wraps instead of pushing the date off the card.
@@ -32,9 +32,9 @@ public partial class OverviewPageView : ReactiveUserControl<OverviewPageViewMode
         {
             ColumnDefinitions = new ColumnDefinitions
             {
-                new ColumnDefinition(new GridLength(44.0, GridUnitType.Pixel)),
-                new ColumnDefinition(new GridLength(1.0, GridUnitType.Star)),
-                new ColumnDefinition(new GridLength(0.0, GridUnitType.Auto))
+                new ColumnDefinition(new GridLength(44)),
+                new ColumnDefinition(GridLength.Star),
+                new ColumnDefinition(GridLength.Auto)
             },
             ColumnSpacing = 14.0
         };
@@ -44,7 +44,7 @@ public partial class OverviewPageView : ReactiveUserControl<OverviewPageViewMode
         {
             Width = 44.0,
             Height = 44.0,
-            CornerRadius = new CornerRadius(12.0, 12.0, 12.0, 12.0),
+            CornerRadius = new CornerRadius(12),
             Background = new ImmutableSolidColorBrush(0xFF183B2Bu),
             Child = new Svg(serviceProvider)
             {

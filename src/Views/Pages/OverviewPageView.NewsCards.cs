@@ -3,7 +3,6 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Data;
-using Avalonia.Data.Converters;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
@@ -99,7 +98,7 @@ public partial class OverviewPageView : ReactiveUserControl<OverviewPageViewMode
         };
         previewText.Bind(TextBlock.TextProperty, new Binding("Content")
         {
-            Converter = (IValueConverter)new NewsPreviewConverter().ProvideValue(null!)
+            Converter = new NewsPreviewConverter()
         });
 
         var readButton = new Button
